@@ -1,0 +1,1 @@
+using Microsoft.AspNetCore.Components.Web;
