@@ -1,1 +1,0 @@
-using Microsoft.AspNetCore.Components.Web;
