@@ -608,6 +608,9 @@ namespace NoteStream.UI.Components
                     this.SaveNoteButtonText = "Save Note";
                 }
 
+                // The default texts above were set after the first render, so render them.
+                StateHasChanged();
+
                 // The JS module is loaded and queried only on the first render, and only when
                 // location capture is asked for.
                 if (this.CaptureGeoLocation)

@@ -34,6 +34,7 @@ public class AddNoteFormTests : NoteStreamTestContext
     {
         var cut = RenderForm();
         var save = () => cut.Find("button[type=submit]");
+        Assert.Equal("Save Note", save().TextContent);
         Assert.True(save().HasAttribute("disabled"));
 
         PickNoteType(cut);

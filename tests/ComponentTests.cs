@@ -33,7 +33,7 @@ public class ComponentTests : NoteStreamTestContext
     [Fact]
     public void FileViewer_requires_PathToAllFiles()
     {
-        Assert.Throws<ArgumentException>(() => Render<FileViewer>(p => p.Add(x => x.BaseUrl, "http://127.0.0.1/")));
+        Assert.Throws<ArgumentException>(() => Render<FileViewer>(p => p.Add(x => x.BaseUrl, "http://localhost/")));
     }
 
     [Fact]

@@ -57,7 +57,7 @@ public class InMemoryDataListStore : IDataListQuery, IDataListWrite
 
     public Task<IDictionary<string, object>?> GetDataList(DataListItemKey key)
     {
-        return Task.FromResult(_items.TryGetValue(key, out var item) ? Copy(item) : null);
+        return Task.FromResult<IDictionary<string, object>?>(_items.TryGetValue(key, out var item) ? Copy(item) : null);
     }
 
     public async Task<IDictionary<string, object>?> GetFirstOneByFieldValue(string dataStoreName, string dataListName, string fieldName, string value)
@@ -67,7 +67,7 @@ public class InMemoryDataListStore : IDataListQuery, IDataListWrite
 
     public Task<IReadOnlyList<IDictionary<string, object>>> GetAllByFieldValue(string dataStoreName, string dataListName, string fieldName, string value)
     {
-        IReadOnlyList<IDictionary<string, object>> found = Where(dataStoreName, dataListName, new[] { (fieldName, value) }).Select(Copy).ToList()!;
+        IReadOnlyList<IDictionary<string, object>> found = Where(dataStoreName, dataListName, new[] { (fieldName, value) }).Select(Copy).ToList();
         return Task.FromResult(found);
     }
 
@@ -94,5 +94,5 @@ public class InMemoryDataListStore : IDataListQuery, IDataListWrite
             .Where(item => conditions.All(c => item.TryGetValue(c.Field, out var v) && v?.ToString() == c.Value));
     }
 
-    private static IDictionary<string, object>? Copy(Dictionary<string, object> item) => new Dictionary<string, object>(item);
+    private static IDictionary<string, object> Copy(Dictionary<string, object> item) => new Dictionary<string, object>(item);
 }
