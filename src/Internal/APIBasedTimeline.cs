@@ -5,6 +5,7 @@ using B3.Data.Core.Dictionaries;
 using B3.EventSourcing.UI.Components.EventViews;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
+using NoteStream.Core.Domain.Services.ImageProcessing;
 using System.Web;
 
 namespace NoteStream.UI.Components.Internal;
@@ -124,7 +125,7 @@ public class APIBasedTimeline : ComponentBase
                         // Reached only for links containing the root directory; other links are
                         // written back unchanged. Only these four types use GetImage, and a
                         // missing content type counts as a non-image.
-                        var isImage = new[] { "image/png", "image/jpeg", "image/gif", "image/webp" }.Any(q => q.Equals(contentType, StringComparison.OrdinalIgnoreCase));
+                        var isImage = MimeTypeMapping.ImageContentTypes.Any(q => q.Equals(contentType, StringComparison.OrdinalIgnoreCase));
 
                         #region Initialize relative paths
                         // Keeps the path from the root directory onward, e.g. root "/notes" turns
