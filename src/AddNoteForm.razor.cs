@@ -228,6 +228,8 @@ namespace NoteStream.UI.Components
                 _noteModel.SelectedNoteType = newItem?.DefinedListValue;
                 Validate();
             }));
+            // CancelNoteType reads the type the dropdown still shows through dd.
+            builder.AddComponentReferenceCapture(103, value => dd = (DefinedListDropDown)value);
             builder.CloseComponent();
             AddValidationMessage(builder, 14, () => _noteModel.SelectedNoteType);
             builder.CloseElement();
@@ -257,7 +259,7 @@ namespace NoteStream.UI.Components
             builder.OpenElement(26, "div");
             builder.AddAttribute(27, "class", "col-4");
             builder.OpenComponent<SfTextBox>(28);
-            builder.AddAttribute(29, "ID", "Subject");
+            builder.AddAttribute(29, "ID", $"Subject-{ComponentID}");
             builder.AddAttribute(30, "FloatLabelType", FloatLabelType.Always);
             builder.AddAttribute(31, "ValidateOnInput", true);
             builder.AddAttribute(32, "Placeholder", "Subject/Actor");
@@ -271,7 +273,7 @@ namespace NoteStream.UI.Components
             builder.OpenElement(37, "div");
             builder.AddAttribute(38, "class", "col-4");
             builder.OpenComponent<SfTextBox>(39);
-            builder.AddAttribute(40, "ID", "Action");
+            builder.AddAttribute(40, "ID", $"Action-{ComponentID}");
             builder.AddAttribute(41, "ValidateOnInput", true);
             builder.AddAttribute(42, "FloatLabelType", FloatLabelType.Always);
             builder.AddAttribute(43, "Placeholder", "What happened to the subject(in past tense)?");
@@ -335,11 +337,12 @@ namespace NoteStream.UI.Components
 
             builder.OpenElement(75, "div");
             builder.AddAttribute(76, "id", "div-b3-file-upload-ns");
-            // The for attribute must match the id given to InputFile below. The styles hide the
-            // file input and leave this label as the visible button.
-            builder.AddMarkupContent(77, "<label for=\"b3-file-upload-ns\" class=\"custom-file-upload-ns btn btn-secondary\"><i class=\"mr-2 fa fa-upload\"></i> Add files...</label>");
+            // The for attribute must match the id given to InputFile below, and ComponentID keeps
+            // both unique when several forms are on one page. The styles hide the file input and
+            // leave this label as the visible button.
+            builder.AddMarkupContent(77, $"<label for=\"b3-file-upload-ns-{ComponentID}\" class=\"custom-file-upload-ns btn btn-secondary\"><i class=\"mr-2 fa fa-upload\"></i> Add files...</label>");
             builder.OpenComponent<InputFile>(78);
-            builder.AddAttribute(79, "AdditionalAttributes", new Dictionary<string, object>() { { "id", "b3-file-upload-ns" } });
+            builder.AddAttribute(79, "AdditionalAttributes", new Dictionary<string, object>() { { "id", $"b3-file-upload-ns-{ComponentID}" } });
             builder.AddAttribute(80, "OnChange", EventCallback.Factory.Create<InputFileChangeEventArgs>(this, UserUploadedFiles));
             builder.CloseComponent();
             builder.CloseElement();
@@ -412,79 +415,83 @@ namespace NoteStream.UI.Components
 
         private async Task UserUploadedFiles(InputFileChangeEventArgs args)
         {
-            // This flag is set before any await, so a submit made while files are still being read
-            // waits for them in GetAttachments.
+            // Both flags are set before any await, so a submit made while files are still being
+            // read waits for them in GetAttachments, also when earlier files were ready before.
             _haveAttachments = true;
+            _areNoteAttachmentsReady = false;
 
-            // GetMultipleFiles throws when more than 10 files are picked at once. A null argument
-            // leads to the else branch, which empties the list.
-            var browserFiles = args?.GetMultipleFiles(10);
-
-            if (browserFiles != null && browserFiles.Count > 0)
+            try
             {
-                // Starts from the files already attached, so each new pick adds to the list
-                // instead of replacing it.
-                var noteAttachments = new List<NoteAttachment>(_noteAttachments);
+                // GetMultipleFiles throws when more than 10 files are picked at once. A null argument
+                // leads to the else branch, which empties the list.
+                var browserFiles = args?.GetMultipleFiles(10);
 
-                foreach (var file in browserFiles)
+                if (browserFiles != null && browserFiles.Count > 0)
                 {
-                    // Zero-byte files are skipped and never appear in the list.
-                    if (file.Size > 0)
+                    // Starts from the files already attached, so each new pick adds to the list
+                    // instead of replacing it.
+                    var noteAttachments = new List<NoteAttachment>(_noteAttachments);
+
+                    foreach (var file in browserFiles)
                     {
-                        var memStream = new MemoryStream();
-
-                        // Resize if the file is an image
-                        if (MimeTypeMapping.ImageContentTypes.Contains(file.ContentType, StringComparer.CurrentCultureIgnoreCase))
+                        // Zero-byte files are skipped and never appear in the list.
+                        if (file.Size > 0)
                         {
-                            // The browser rescales the image to fit within 1440 by 1440 pixels and
-                            // keeps its content type. A 4000 by 3000 photo comes back at about
-                            // 1440 by 1080.
-                            var resizedImageFile = await file.RequestImageFileAsync(file.ContentType, 1440, 1440);
+                            var memStream = new MemoryStream();
 
-                            // The rescaled copy is used only when it is smaller in bytes than the
-                            // original. Otherwise the original is stored unchanged, so attaching
-                            // an image never makes it larger.
-                            if (resizedImageFile.Size < file.Size)
+                            // Resize if the file is an image
+                            if (MimeTypeMapping.ImageContentTypes.Contains(file.ContentType, StringComparer.CurrentCultureIgnoreCase))
                             {
-                                // The limit is MaxFileSizeInMB converted to bytes, 100 giving
-                                // 104,857,600. Reading a larger file throws. The product is an
-                                // int, so it stays in range only up to 2047 MB.
-                                await resizedImageFile
-                                .OpenReadStream(MaxFileSizeInMB * 1024 * 1024)
-                                .CopyToAsync(memStream);
+                                // The browser rescales the image to fit within 1440 by 1440 pixels and
+                                // keeps its content type. A 4000 by 3000 photo comes back at about
+                                // 1440 by 1080.
+                                var resizedImageFile = await file.RequestImageFileAsync(file.ContentType, 1440, 1440);
+
+                                // The rescaled copy is used only when it is smaller in bytes than the
+                                // original. Otherwise the original is stored unchanged, so attaching
+                                // an image never makes it larger.
+                                if (resizedImageFile.Size < file.Size)
+                                {
+                                    // The limit is MaxFileSizeInMB converted to bytes, 100 giving
+                                    // 104,857,600. Reading a larger file throws. The product is an
+                                    // int, so it stays in range only up to 2047 MB.
+                                    await using var readStream = resizedImageFile.OpenReadStream(MaxFileSizeInMB * 1024 * 1024);
+                                    await readStream.CopyToAsync(memStream);
+                                }
+                                else
+                                {
+                                    await using var readStream = file.OpenReadStream(MaxFileSizeInMB * 1024 * 1024);
+                                    await readStream.CopyToAsync(memStream);
+                                }
                             }
                             else
                             {
-                                await file
-                                .OpenReadStream(MaxFileSizeInMB * 1024 * 1024)
-                                .CopyToAsync(memStream);
+                                await using var readStream = file.OpenReadStream(MaxFileSizeInMB * 1024 * 1024);
+                                await readStream.CopyToAsync(memStream);
                             }
-                        }
-                        else
-                        {
-                            await file
-                            .OpenReadStream(MaxFileSizeInMB * 1024 * 1024)
-                            .CopyToAsync(memStream);
-                        }
 
-                        // ToArray copies the buffered bytes, so the attachment holds its own
-                        // array.
-                        var fileModel = new NoteAttachment(memStream.ToArray(), file.Name, file.ContentType);
+                            // ToArray copies the buffered bytes, so the attachment holds its own
+                            // array.
+                            var fileModel = new NoteAttachment(memStream.ToArray(), file.Name, file.ContentType);
 
-                        noteAttachments.Add(fileModel);
+                            noteAttachments.Add(fileModel);
+                        }
                     }
+
+                    _noteAttachments = noteAttachments.ToArray();
                 }
-
-                _noteAttachments = noteAttachments.ToArray();
+                else
+                {
+                    // Choosing no files clears every earlier attachment.
+                    _noteAttachments = Array.Empty<NoteAttachment>();
+                }
             }
-            else
+            finally
             {
-                // Choosing no files clears every earlier attachment.
-                _noteAttachments = Array.Empty<NoteAttachment>();
+                // Set once every file has been copied, or once reading them failed, so a submit
+                // never waits on a pick that has ended. GetAttachments polls this flag.
+                _areNoteAttachmentsReady = true;
             }
-
-            // Set only after every file has been copied. GetAttachments polls this flag.
-            _areNoteAttachmentsReady = true;
         }
 
         private void AddNoteTypeClicked()
@@ -503,7 +510,15 @@ namespace NoteStream.UI.Components
             _noteModel.NewAction = "";
             _noteModel.NewSubject = "";
 
+            // AddNoteTypeClicked cleared the type, but the dropdown still shows the one picked
+            // before, so the model takes that one back.
+            _noteModel.SelectedNoteType = dd?.SelectedItem?.DefinedListValue;
+
             _formState = FormState.SelectNoteType;
+
+            // The checks depend on the form state, so the save button and messages follow the
+            // dropdown again.
+            Validate();
         }
 
         protected async Task HandleValidSubmit(EditContext context)

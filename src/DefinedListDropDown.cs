@@ -39,6 +39,11 @@ namespace NoteStream.UI.Components
         private DefinedListItem[] _items = Array.Empty<DefinedListItem>();
 
         /// <summary>
+        /// The entry the dropdown shows as chosen, or null while it shows the placeholder.
+        /// </summary>
+        public DefinedListItem? SelectedItem => _items.FirstOrDefault(q => q.Selected);
+
+        /// <summary>
         /// The entries are read once, so a type added later shows in the next dropdown created.
         /// </summary>
         protected override async Task OnInitializedAsync()
@@ -64,7 +69,7 @@ namespace NoteStream.UI.Components
                 item.Selected = !string.IsNullOrEmpty(selectedID) && item.ID == selectedID;
             }
 
-            await SelectedItemChanged.InvokeAsync(_items.FirstOrDefault(q => q.Selected));
+            await SelectedItemChanged.InvokeAsync(SelectedItem);
         }
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)

@@ -336,8 +336,9 @@ namespace NoteStream.UI.Components
 
         public async ValueTask DisposeAsync()
         {
-            // When the circuit is already gone, releasing the JS module throws
-            // JSDisconnectedException, which is ignored so disposal still completes.
+            // DisposeAsyncCore makes no JS call, since the scope releases the shared module. A
+            // JSDisconnectedException, thrown by JS calls once the circuit is gone, is ignored
+            // so disposal still completes.
             try
             {
                 await DisposeAsyncCore();
@@ -349,14 +350,13 @@ namespace NoteStream.UI.Components
             GC.SuppressFinalize(this);
         }
 
-        public async ValueTask DisposeAsyncCore()
+        public ValueTask DisposeAsyncCore()
         {
-            // Set to null after disposal so a repeated dispose skips the module.
-            if (KeyBoardEventsJSModule != null)
-            {
-                await KeyBoardEventsJSModule.DisposeAsync();
-                KeyBoardEventsJSModule = null;
-            }
+            // The module is a scoped service shared by every component in the user's scope, so
+            // the scope disposes it when it ends. This viewer only lets go of it.
+            KeyBoardEventsJSModule = null;
+
+            return ValueTask.CompletedTask;
         }
 
         #endregion

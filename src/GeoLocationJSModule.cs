@@ -13,7 +13,8 @@ namespace NoteStream.UI.Components
     public class GeoLocationJSModule : IAsyncDisposable
     {
         /// <summary>
-        /// Null until LoadJsModule is called, which must happen before GetCoordinates.
+        /// Null until LoadJsModule is called, either by a component or by the first
+        /// GetCoordinates.
         /// </summary>
         private Lazy<Task<IJSObjectReference>> _moduleTask;
         private readonly IJSRuntime _jsRuntime;
@@ -33,6 +34,9 @@ namespace NoteStream.UI.Components
 
         public async ValueTask<Coordinates> GetCoordinates()
         {
+            if (_moduleTask == null)
+                LoadJsModule();
+
             var module = await _moduleTask.Value;
             return await module.InvokeAsync<Coordinates>("GetCoordinates");
         }

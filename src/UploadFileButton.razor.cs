@@ -179,8 +179,8 @@ namespace NoteStream.UI.Components
         /// <param name="args"></param>
         private async Task OnFilesSelected(InputFileChangeEventArgs args)
         {
-            // GetMultipleFiles throws if more than 10 files are selected.
-            var files = args?.GetMultipleFiles(10);
+            // The input takes several files at once, so every file picked is read.
+            var files = args?.GetMultipleFiles(args.FileCount);
 
             if (files != null && files.Count > 0)
             {
@@ -190,7 +190,7 @@ namespace NoteStream.UI.Components
 
                 // Each file is read fully into memory. Images are first requested at no more than
                 // 1440 by 1440 pixels, and the smaller result is kept only if it is smaller than
-                // the original. The resized stream is capped at 512000 bytes.
+                // the original. Every stream is capped at MaxFileSizeInMB.
                 foreach (var file in uploadedFiles)
                 {
                     // Tracks the in flight memory stream created to correctly format the file stream. This stream is used to create final array.
@@ -206,15 +206,18 @@ namespace NoteStream.UI.Components
 
                         // Is the resized image smaller than the original. If so, upload this instead.
                         if (resizedImage.Size < file.Size)
-                            await resizedImage.OpenReadStream(512000).CopyToAsync(memStream);
+                            await using (var readStream = resizedImage.OpenReadStream(MaxFileSizeInMB * 1024 * 1024))
+                                await readStream.CopyToAsync(memStream);
                         else
-                            await file.OpenReadStream(MaxFileSizeInMB * 1024 * 1024).CopyToAsync(memStream);
+                            await using (var readStream = file.OpenReadStream(MaxFileSizeInMB * 1024 * 1024))
+                                await readStream.CopyToAsync(memStream);
                     }
                     else
                     {
                         // The cap is MaxFileSizeInMB in bytes, for example 100 gives 104,857,600;
                         // a larger file throws when read.
-                        await file.OpenReadStream(MaxFileSizeInMB * 1024 * 1024).CopyToAsync(memStream);
+                        await using var readStream = file.OpenReadStream(MaxFileSizeInMB * 1024 * 1024);
+                        await readStream.CopyToAsync(memStream);
                     }
 
                     // Attachments are only appended, so a second selection adds to the first
@@ -258,9 +261,10 @@ namespace NoteStream.UI.Components
             // The label's for attribute must equal the InputFile id so that clicking the label
             // opens the file picker. _uid keeps that id distinct between instances on one page.
             builder.AddAttribute(4, "for", $"id{_uid}");
-            // "disabled" is applied only while the note type check is still running.
+            // "disabled" is applied while the note type check is still running, and stays when it
+            // found no matching note type.
             builder.AddAttribute(5, "class",
-                $"btn btn-secondary {ButtonAdditionalCssClass} b3ns-file-upload-btn__button {(!_isLoading || _specifiedNoteTypeExists ? "" : "disabled")}");
+                $"btn btn-secondary {ButtonAdditionalCssClass} b3ns-file-upload-btn__button {(!_isLoading && _specifiedNoteTypeExists ? "" : "disabled")}");
             builder.AddMarkupContent(6, "<i class=\"mr-2 fa fa-upload\"></i> ");
             builder.AddContent(7, _isLoading ? "Please wait..." : ButtonText);
             builder.CloseElement();

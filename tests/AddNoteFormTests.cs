@@ -1,3 +1,6 @@
+using System.IO.Pipelines;
+using Microsoft.AspNetCore.Components.Forms;
+using Microsoft.Extensions.DependencyInjection;
 using NoteStream.UI.Components.Model;
 
 namespace NoteStream.UI.Components.Tests;
@@ -55,13 +58,13 @@ public class AddNoteFormTests : NoteStreamTestContext
         var cut = RenderForm();
         Button(cut, "Add Note Type").Click();
 
-        cut.Find("#Subject").Input("Gate");
+        cut.Find("[id^=Subject-]").Input("Gate");
         await cut.Find("form").SubmitAsync();
         Assert.Null(_submitted);
         Assert.Contains("Action is required", cut.Markup);
-        Assert.Contains("is-invalid", cut.Find("#Action").ClassName);
+        Assert.Contains("is-invalid", cut.Find("[id^=Action-]").ClassName);
 
-        cut.Find("#Action").Input("Repaired");
+        cut.Find("[id^=Action-]").Input("Repaired");
         await cut.Find("form").SubmitAsync();
         Assert.Null(_submitted!.SelectedNoteType);
         Assert.Equal("GateRepaired", _submitted.NewNoteType!.Value);
@@ -69,21 +72,70 @@ public class AddNoteFormTests : NoteStreamTestContext
     }
 
     [Fact]
-    public async Task Cancel_returns_to_the_list_and_drops_the_new_type()
+    public async Task Cancel_returns_to_the_picked_type_and_drops_the_new_type()
     {
         var cut = RenderForm();
-        Button(cut, "Add Note Type").Click();
-        cut.Find("#Subject").Input("Gate");
-        cut.Find("#Action").Input("Repaired");
-
-        Button(cut, "Cancel").Click();
-        Assert.Contains("d-none", cut.Find("#Subject").ParentElement!.ParentElement!.ClassName);
-        Assert.DoesNotContain("d-none", cut.Find("select").ParentElement!.ParentElement!.ClassName);
-
         PickNoteType(cut);
+        Button(cut, "Add Note Type").Click();
+        cut.Find("[id^=Subject-]").Input("Gate");
+
+        // a half-defined type is left: the form is valid again for the picked type
+        Button(cut, "Cancel").Click();
+        Assert.Contains("d-none", cut.Find("[id^=Subject-]").ParentElement!.ParentElement!.ClassName);
+        Assert.DoesNotContain("d-none", cut.Find("select").ParentElement!.ParentElement!.ClassName);
+        Assert.False(cut.Find("button[type=submit]").HasAttribute("disabled"));
+
+        Button(cut, "Add Note Type").Click();
+        cut.Find("[id^=Subject-]").Input("Gate");
+        cut.Find("[id^=Action-]").Input("Repaired");
+        Button(cut, "Cancel").Click();
+
+        // the dropdown still shows the picked type, so it is saved without picking it again
         await cut.Find("form").SubmitAsync();
         Assert.Equal("SiteVisit", _submitted!.SelectedNoteType);
         Assert.Null(_submitted.NewNoteType);
+    }
+
+    [Fact]
+    public async Task A_submit_waits_for_files_picked_after_earlier_ones()
+    {
+        var cut = RenderForm();
+        PickNoteType(cut);
+        var input = cut.FindComponent<InputFile>();
+        input.UploadFiles(InputFileContent.CreateFromText("first", "first.txt"));
+
+        var secondFile = new Pipe();
+        var picking = cut.InvokeAsync(() => input.Instance.OnChange.InvokeAsync(new InputFileChangeEventArgs(new[] { new PipedBrowserFile("second.txt", secondFile) })));
+        var submitting = cut.Find("form").SubmitAsync();
+        await secondFile.Writer.WriteAsync("second"u8.ToArray());
+        await secondFile.Writer.CompleteAsync();
+        await picking;
+        await submitting;
+
+        Assert.Equal(new[] { "first.txt", "second.txt" }, _submitted!.NoteAttachments!.Select(a => a.FileName));
+    }
+
+    [Fact]
+    public void Two_forms_on_a_page_each_label_their_own_file_input()
+    {
+        string FileInputOf(IRenderedComponent<AddNoteForm> cut)
+        {
+            var id = cut.Find("label.custom-file-upload-ns").GetAttribute("for");
+            Assert.Equal(id, cut.Find("input[type=file]").Id);
+            return id!;
+        }
+
+        Assert.NotEqual(FileInputOf(RenderForm()), FileInputOf(RenderForm()));
+    }
+
+    [Fact]
+    public async Task GeoLocation_loads_its_module_when_first_asked()
+    {
+        var coordinates = new Coordinates(4.35m, 50.85m);
+        JSInterop.SetupModule("./_content/NoteStream.UI.Components/geolocation.js")
+            .Setup<Coordinates>("GetCoordinates").SetResult(coordinates);
+
+        Assert.Equal(coordinates, await Services.GetRequiredService<GeoLocationJSModule>().GetCoordinates());
     }
 
     [Fact]
@@ -91,5 +143,19 @@ public class AddNoteFormTests : NoteStreamTestContext
     {
         Assert.Null(new NoteModel { NewSubject = "Gate" }.NewNoteType);
         Assert.Null(new NoteModel { NewAction = "Repaired" }.NewNoteType);
+    }
+
+    /// <summary>A picked file whose bytes arrive only when the test writes them to the pipe.</summary>
+    private sealed class PipedBrowserFile(string name, Pipe content) : IBrowserFile
+    {
+        public string Name => name;
+
+        public DateTimeOffset LastModified => DateTimeOffset.Now;
+
+        public long Size => 1;
+
+        public string ContentType => "text/plain";
+
+        public Stream OpenReadStream(long maxAllowedSize, CancellationToken cancellationToken) => content.Reader.AsStream();
     }
 }

@@ -3,6 +3,7 @@ using B3.CQRS.Core.Base;
 using B3.CQRS.Core.EventStore;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.JSInterop;
 using NoteStream.Core.Configuration;
 using NoteStream.FileStorage;
 using NoteStream.UI.Components.Internal;
@@ -31,6 +32,22 @@ public class ComponentTests : NoteStreamTestContext
     }
 
     [Fact]
+    public async Task FileViewer_removed_leaves_the_shared_keyboard_module_to_later_viewers()
+    {
+        await using var server = await RecordingNotesServer.StartAsync();
+        var jsRuntime = new ModuleRuntime();
+        Services.AddSingleton<IJSRuntime>(jsRuntime);
+        IRenderedComponent<FileViewer> RenderViewer() => Render<FileViewer>(p => p
+            .Add(x => x.BaseUrl, server.Url)
+            .Add(x => x.PathToAllFiles, "T1/JobSites/J-100"));
+
+        RenderViewer().WaitForAssertion(() => Assert.Equal(1, jsRuntime.KeyBlockingCalls));
+        await DisposeComponentsAsync();
+
+        RenderViewer().WaitForAssertion(() => Assert.Equal(2, jsRuntime.KeyBlockingCalls));
+    }
+
+    [Fact]
     public void FileViewer_requires_PathToAllFiles()
     {
         Assert.Throws<ArgumentException>(() => Render<FileViewer>(p => p.Add(x => x.BaseUrl, "http://localhost/")));
@@ -55,6 +72,19 @@ public class ComponentTests : NoteStreamTestContext
         Assert.Equal("data.csv", attachment.GetProperty("fileName").GetString());
         Assert.Equal("a,b"u8.ToArray(), attachment.GetProperty("fileBytes").GetBytesFromBase64());
         Assert.DoesNotContain("There was a problem", cut.Markup);
+    }
+
+    [Fact]
+    public void UploadFileButton_takes_more_than_ten_files_at_once()
+    {
+        var cut = Render<UploadFileButton>(p => p
+            .Add(x => x.NoteType, "SiteVisit")
+            .Add(x => x.NoteTypeDataStoreName, DataStoreName));
+
+        cut.FindComponent<InputFile>().UploadFiles(Enumerable.Range(1, 11)
+            .Select(i => InputFileContent.CreateFromText($"row {i}", $"file-{i}.csv", contentType: "text/csv")).ToArray());
+
+        cut.WaitForAssertion(() => Assert.Equal(11, cut.Instance.SelectedAttachments.Length));
     }
 
     [Fact]
@@ -92,6 +122,9 @@ public class ComponentTests : NoteStreamTestContext
                 ["AttachmentUrl-1"] = "/files/T1/JobSites/J-100/notes.txt",
                 ["AttachmentContentType-1"] = "text/plain",
                 ["AttachmentUrl-2"] = "https://elsewhere.test/other.pdf",
+                ["AttachmentUrl-3"] = "/files/T1/JobSites/J-100/site.jpg",
+                ["AttachmentThumbnailUrl-3"] = "https://thumbnails.test/store/T1/JobSites/J-100/site-thumb.jpg",
+                ["AttachmentContentType-3"] = "image/jpeg",
             },
         } }, CancellationToken.None);
         var cut = Render<APIBasedTimeline>(p => p
@@ -107,7 +140,30 @@ public class ComponentTests : NoteStreamTestContext
             "http://notes.test/NoteFileManager/GetImage?path=T1/JobSites/J-100/photo.png&useContentType=image%2fpng",
             "http://notes.test/NoteFileManager/Download?path=T1/JobSites/J-100/notes.txt",
             "https://elsewhere.test/other.pdf",
+            "http://notes.test/NoteFileManager/GetImage?path=T1/JobSites/J-100/site.jpg&useContentType=image%2fjpeg",
         }, cut.FindAll("a").Select(a => a.GetAttribute("href")));
+        // the thumbnail is cut at the root directory within its own link
+        Assert.Equal("http://notes.test/NoteFileManager/GetImage?path=T1/JobSites/J-100/site-thumb.jpg&useContentType=image%2fjpeg",
+            cut.Find("img").GetAttribute("src"));
+    }
+
+    [Fact]
+    public async Task APIBasedTimeline_without_a_directory_keeps_the_stored_links()
+    {
+        await EventStore.SaveEventsFor(RecordID, TenantCode, new[] { new UserDefinedEvent
+        {
+            AggregateID = RecordID,
+            EventName = "SiteVisit",
+            UserData = new Dictionary<string, object> { ["AttachmentUrl-0"] = "/files/T1/JobSites/J-100/notes.txt" },
+        } }, CancellationToken.None);
+        var cut = Render<APIBasedTimeline>(p => p
+            .Add(x => x.RecordID, RecordID)
+            .Add(x => x.TenantCode, TenantCode)
+            .Add(x => x.NoteStreamApiUrl, "http://notes.test"));
+
+        await cut.InvokeAsync(() => cut.Instance.RefreshEvents(CancellationToken.None));
+
+        Assert.Equal("/files/T1/JobSites/J-100/notes.txt", cut.Find("a").GetAttribute("href"));
     }
 
     [Fact]
@@ -118,5 +174,41 @@ public class ComponentTests : NoteStreamTestContext
         Assert.IsType<AzureFileProvider>(Services.GetRequiredService<IAzureFileProvider>());
         Assert.Same(EventStore, Services.GetRequiredService<IEventStore>());
         Assert.Same(NoteFileConfiguration, Services.GetRequiredService<INoteFileConfiguration>());
+    }
+
+    /// <summary>
+    /// A JS runtime whose imported modules refuse calls once disposed, as the framework's do; it
+    /// counts the calls that block keys.
+    /// </summary>
+    private sealed class ModuleRuntime : IJSRuntime
+    {
+        public int KeyBlockingCalls { get; private set; }
+
+        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, object?[]? args) =>
+            InvokeAsync<TValue>(identifier, CancellationToken.None, args);
+
+        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, CancellationToken cancellationToken, object?[]? args) =>
+            ValueTask.FromResult((TValue)(object)new Module(this));
+
+        private sealed class Module(ModuleRuntime runtime) : IJSObjectReference
+        {
+            private bool _disposed;
+
+            public ValueTask<TValue> InvokeAsync<TValue>(string identifier, object?[]? args) =>
+                InvokeAsync<TValue>(identifier, CancellationToken.None, args);
+
+            public ValueTask<TValue> InvokeAsync<TValue>(string identifier, CancellationToken cancellationToken, object?[]? args)
+            {
+                ObjectDisposedException.ThrowIf(_disposed, this);
+                runtime.KeyBlockingCalls++;
+                return ValueTask.FromResult(default(TValue)!);
+            }
+
+            public ValueTask DisposeAsync()
+            {
+                _disposed = true;
+                return ValueTask.CompletedTask;
+            }
+        }
     }
 }

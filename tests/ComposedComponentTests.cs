@@ -61,8 +61,8 @@ public class ComposedComponentTests : NoteStreamTestContext
 
         Button(cut, "New Note").Click();
         Button(cut, "Add Note Type").Click();
-        cut.Find("#Subject").Input("Gate");
-        cut.Find("#Action").Input("Repaired");
+        cut.Find("[id^=Subject-]").Input("Gate");
+        cut.Find("[id^=Action-]").Input("Repaired");
         cut.Find("textarea").Input("Hinge replaced");
         await cut.Find("form").SubmitAsync();
 

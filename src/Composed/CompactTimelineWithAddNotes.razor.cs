@@ -87,13 +87,14 @@ public class CompactTimelineWithAddNotes : ComponentBase
     private Guid _recordID = Guid.Empty;
 
     private bool _areDetailsVisible;
+    private bool? _appliedAreDetailsHidden;
     private IDictionary<string, object> _record = null!;
 
     private string _noteAttachmentsDirectoryPath = null!;
 
     /// <summary>
-    /// Runs on every parameter update, so a parent re-render resets the details switch to
-    /// !AreDetailsHidden and drops the user's choice.
+    /// Runs on every parameter update. The details switch is set from AreDetailsHidden only when
+    /// that parameter is new or changed, so a parent re-render keeps the user's choice.
     /// </summary>
     protected override void OnParametersSet()
     {
@@ -122,7 +123,11 @@ public class CompactTimelineWithAddNotes : ComponentBase
             CreatedByUserFriendlyID = "Unknown User";
         }
 
-        _areDetailsVisible = !AreDetailsHidden;
+        if (_appliedAreDetailsHidden != AreDetailsHidden)
+        {
+            _appliedAreDetailsHidden = AreDetailsHidden;
+            _areDetailsVisible = !AreDetailsHidden;
+        }
 
         base.OnParametersSet();
     }
@@ -255,7 +260,7 @@ public class CompactTimelineWithAddNotes : ComponentBase
             this,
             value => { _areDetailsVisible = value; },
             _areDetailsVisible));
-        builder.SetUpdatesAttributeName("value");
+        builder.SetUpdatesAttributeName("checked");
         builder.AddAttribute(30, CssScope);
         builder.CloseElement();
         builder.AddMarkupContent(31, "<label class=\"form-check-label\" for=\"flexSwitchCheckDefault\" b-uu9liqqbb7>View Details</label>");

@@ -29,6 +29,8 @@ public partial class ThinFilesThenNotes
 
     private bool _areDetailsVisible;
 
+    private bool? _appliedAreDetailsHidden;
+
     private IDictionary<string, object> _record;
 
     [Parameter]
@@ -117,8 +119,8 @@ public partial class ThinFilesThenNotes
 
     /// <summary>
     /// This runs every time the parent sets parameters. Blank labels fall back to defaults, and the
-    /// details switch is reset from AreDetailsHidden, which overwrites whatever the user last
-    /// toggled.
+    /// details switch is set from AreDetailsHidden only when that parameter is new or changed, so
+    /// whatever the user last toggled stays.
     /// </summary>
     protected override void OnParametersSet()
     {
@@ -147,7 +149,12 @@ public partial class ThinFilesThenNotes
             this.CreatedByUserFriendlyID = "Unknown User";
         }
 
-        this._areDetailsVisible = !this.AreDetailsHidden;
+        if (this._appliedAreDetailsHidden != this.AreDetailsHidden)
+        {
+            this._appliedAreDetailsHidden = this.AreDetailsHidden;
+            this._areDetailsVisible = !this.AreDetailsHidden;
+        }
+
         base.OnParametersSet();
     }
 

@@ -115,12 +115,13 @@ public class APIBasedTimeline : ComponentBase
                     string? contentType = null;
                     if (((IDictionary<string, object>)evt.UserData!).ContainsKey("AttachmentContentType-" + attachmentIndex))
                     {
-                        contentType = ((IDictionary<string, object>)evt.UserData!).FirstOrDefault(q => q.Key.StartsWith("AttachmentContentType-" + attachmentIndex)).Value as string;
+                        contentType = ((IDictionary<string, object>)evt.UserData!)["AttachmentContentType-" + attachmentIndex] as string;
                     }
 
                     // If the attachment url is from file storage message queue equipped note stream api root attachment config,
                     // it means that the attachment api needs resigning by simply using the Linux for path as containerRootDir
-                    if (attachmentUrlValue.Contains(containerRootDir))
+                    // (without a root directory no link is rewritten)
+                    if (!string.IsNullOrEmpty(containerRootDir) && attachmentUrlValue.Contains(containerRootDir))
                     {
                         // Reached only for links containing the root directory; other links are
                         // written back unchanged. Only these four types use GetImage, and a
@@ -133,7 +134,7 @@ public class APIBasedTimeline : ComponentBase
                         var relativeAttachmentUrlValue = attachmentUrlValue.Substring(attachmentUrlValue.IndexOf(containerRootDir));
 
                         // Thumbnail
-                        var relativeThumbnailPath = attachmentThumbnailUrlValue.Substring(attachmentUrlValue.IndexOf(containerRootDir));
+                        var relativeThumbnailPath = attachmentThumbnailUrlValue.Substring(attachmentThumbnailUrlValue.IndexOf(containerRootDir));
                         #endregion
 
                         // Images are served through GetImage with their encoded content type;
