@@ -126,7 +126,7 @@ namespace NoteStream.UI.Components
         private NoteModel _noteModel = new();
         private NoteAttachment[] _noteAttachments = Array.Empty<NoteAttachment>();
 
-        private DefinedListDropDown dd;
+        private DefinedListDropDown _noteTypeDropDown;
         protected CustomValidator CustomValidator;
         protected bool IsFormValid;
 
@@ -173,7 +173,7 @@ namespace NoteStream.UI.Components
 
             // Validates on every field change so IsFormValid, and with it the save button, follows
             // the current input.
-            _editContext.OnFieldChanged += (x, y) =>
+            _editContext.OnFieldChanged += (sender, args) =>
             {
                 Validate();
             };
@@ -228,8 +228,8 @@ namespace NoteStream.UI.Components
                 _noteModel.SelectedNoteType = newItem?.DefinedListValue;
                 Validate();
             }));
-            // CancelNoteType reads the type the dropdown still shows through dd.
-            builder.AddComponentReferenceCapture(103, value => dd = (DefinedListDropDown)value);
+            // CancelNoteType reads the type the dropdown still shows through _noteTypeDropDown.
+            builder.AddComponentReferenceCapture(103, value => _noteTypeDropDown = (DefinedListDropDown)value);
             builder.CloseComponent();
             AddValidationMessage(builder, 14, () => _noteModel.SelectedNoteType);
             builder.CloseElement();
@@ -512,7 +512,7 @@ namespace NoteStream.UI.Components
 
             // AddNoteTypeClicked cleared the type, but the dropdown still shows the one picked
             // before, so the model takes that one back.
-            _noteModel.SelectedNoteType = dd?.SelectedItem?.DefinedListValue;
+            _noteModel.SelectedNoteType = _noteTypeDropDown?.SelectedItem?.DefinedListValue;
 
             _formState = FormState.SelectNoteType;
 

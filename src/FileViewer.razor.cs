@@ -128,17 +128,17 @@ namespace NoteStream.UI.Components
         /// </summary>
         public override async Task SetParametersAsync(ParameterView parameters)
         {
-            if (!parameters.TryGetValue(nameof(PathToAllFiles), out string pathtoallfiles))
+            if (!parameters.TryGetValue(nameof(PathToAllFiles), out string pathToAllFiles))
                 throw new ArgumentException($"Parameter {nameof(PathToAllFiles)} is required", nameof(PathToAllFiles));
 
-            PathToAllFiles = pathtoallfiles;
+            PathToAllFiles = pathToAllFiles;
 
             // The base call assigns all parameters and then triggers OnParametersSet, where the
             // URL defaults are filled in.
             await base.SetParametersAsync(parameters);
         }
 
-        #region Syncfully fileviewer events
+        #region Syncfusion file viewer events
 
         /// <summary>
         /// The query then holds two "path" values: the encoded PathToAllFiles from OptionsUrl

@@ -67,12 +67,12 @@ public partial class AddNoteWithDialog
             { "Note", newNoteData.NoteContent },
         };
 
-        foreach (var (attachment, attachmentCount) in newNoteData.NoteAttachments.Select((item, index) => (item, index)))
+        foreach (var (attachment, attachmentIndex) in newNoteData.NoteAttachments.Select((item, index) => (item, index)))
         {
             using MemoryStream memoryStream = new(attachment.FileBytes);
 
-            metaData.Add($"AttachmentName-{attachmentCount}", attachment.FileName);
-            metaData.Add($"AttachmentContentType-{attachmentCount}", attachment.ContentType);
+            metaData.Add($"AttachmentName-{attachmentIndex}", attachment.FileName);
+            metaData.Add($"AttachmentContentType-{attachmentIndex}", attachment.ContentType);
         }
 
         // The note is saved as an event on the RecordID aggregate for this tenant. A selected type

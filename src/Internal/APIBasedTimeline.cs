@@ -106,9 +106,9 @@ public class APIBasedTimeline : ComponentBase
                     var attachmentUrlValue = (string)attachmentUrl.Value;
 
                     // Get thumbnail url 
-                    var hasAttachmentThumbNailValue = ((IDictionary<string, object>)evt.UserData!).Keys.Contains("AttachmentThumbnailUrl-" + attachmentIndex);
+                    var hasAttachmentThumbnailValue = ((IDictionary<string, object>)evt.UserData!).Keys.Contains("AttachmentThumbnailUrl-" + attachmentIndex);
                     // With no thumbnail key, the attachment link itself serves as the thumbnail.
-                    var attachmentThumbnailUrlValue = hasAttachmentThumbNailValue ?
+                    var attachmentThumbnailUrlValue = hasAttachmentThumbnailValue ?
                             ((IDictionary<string, object>)evt.UserData!).GetSafeStringValue("AttachmentThumbnailUrl-" + attachmentIndex) : (string)attachmentUrl.Value;
 
                     // Get content type
@@ -151,7 +151,7 @@ public class APIBasedTimeline : ComponentBase
                     ((IDictionary<string, object>)evt.UserData!)[attachmentUrl.Key] = attachmentUrlValue;
                     // A thumbnail key is written back only if it already existed, so no new keys
                     // are added to UserData.
-                    if (hasAttachmentThumbNailValue)
+                    if (hasAttachmentThumbnailValue)
                     {
                         ((IDictionary<string, object>)evt.UserData!)["AttachmentThumbnailUrl-" + attachmentIndex] = attachmentThumbnailUrlValue;
                     }

@@ -12,7 +12,7 @@ internal static class NoteStreamAPIService
     public static async Task UploadFiles(IHttpClientFactory httpClientFactory, string noteStreamApiUrl, 
         string tenantCode, string dataStoreName, string dataListName, string recordFriendlyID,
         string createdByUserFriendlyID, string noteType, string noteContent, DateTime noteDate, 
-        Coordinates noteCoorditates, NoteAttachment[]? noteAttachments)
+        Coordinates noteCoordinates, NoteAttachment[]? noteAttachments)
     {
 
         #region Request object
@@ -29,7 +29,7 @@ internal static class NoteStreamAPIService
             Attachments = noteAttachments?.Select(q => new { FileName = q.FileName, ContentType = q.ContentType, FileBytes = q.FileBytes }),
             UserData = new Dictionary<string, object>
             {
-                ["GeoLocation"] = noteCoorditates
+                ["GeoLocation"] = noteCoordinates
             },
             createdByUserFriendlyID = createdByUserFriendlyID,
             noteDate = noteDate,
