@@ -472,9 +472,7 @@ namespace NoteStream.UI.Components
 
                             // ToArray copies the buffered bytes, so the attachment holds its own
                             // array.
-                            var fileModel = new NoteAttachment(memStream.ToArray(), file.Name, file.ContentType);
-
-                            noteAttachments.Add(fileModel);
+                            noteAttachments.Add(new NoteAttachment(memStream.ToArray(), file.Name, file.ContentType));
                         }
                     }
 
@@ -632,8 +630,7 @@ namespace NoteStream.UI.Components
                 {
                     // only loads the module if needed
                     this.GeoLocationJSModule.LoadJsModule();
-                    var coordinates = await GeoLocationJSModule.GetCoordinates();
-                    this._coordinates = coordinates;
+                    this._coordinates = await GeoLocationJSModule.GetCoordinates();
                 }
             }
             

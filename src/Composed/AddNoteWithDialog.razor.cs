@@ -69,8 +69,6 @@ public partial class AddNoteWithDialog
 
         foreach (var (attachment, attachmentIndex) in newNoteData.NoteAttachments.Select((item, index) => (item, index)))
         {
-            using MemoryStream memoryStream = new(attachment.FileBytes);
-
             metaData.Add($"AttachmentName-{attachmentIndex}", attachment.FileName);
             metaData.Add($"AttachmentContentType-{attachmentIndex}", attachment.ContentType);
         }

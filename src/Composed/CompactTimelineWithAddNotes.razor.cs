@@ -200,8 +200,8 @@ public class CompactTimelineWithAddNotes : ComponentBase
             DataListName,
             RecordFriendlyID!,
             CreatedByUserFriendlyID,
-            newNote.SelectedNoteType ?? newNote?.NewNoteType?.Value!,
-            newNote!.NoteContent,
+            newNote.SelectedNoteType ?? newNote.NewNoteType?.Value!,
+            newNote.NoteContent,
             newNote.Date,
             newNote.Coordinates,
             newNote.NoteAttachments);

@@ -255,7 +255,7 @@ public partial class ThinFilesThenNotes
             this.DataListName,
             this.GetCurrentRecordDirectoryPathSection(),
             CreatedByUserFriendlyID,
-            newNote.SelectedNoteType ?? newNote?.NewNoteType?.Value,
+            newNote.SelectedNoteType ?? newNote.NewNoteType?.Value,
             newNote.NoteContent,
             newNote.Date,
             newNote.Coordinates,

@@ -109,7 +109,7 @@ public class APIBasedTimeline : ComponentBase
                     var hasAttachmentThumbnailValue = ((IDictionary<string, object>)evt.UserData!).Keys.Contains("AttachmentThumbnailUrl-" + attachmentIndex);
                     // With no thumbnail key, the attachment link itself serves as the thumbnail.
                     var attachmentThumbnailUrlValue = hasAttachmentThumbnailValue ?
-                            ((IDictionary<string, object>)evt.UserData!).GetSafeStringValue("AttachmentThumbnailUrl-" + attachmentIndex) : (string)attachmentUrl.Value;
+                            ((IDictionary<string, object>)evt.UserData!).GetSafeStringValue("AttachmentThumbnailUrl-" + attachmentIndex) : attachmentUrlValue;
 
                     // Get content type
                     string? contentType = null;

@@ -2,7 +2,7 @@ using B3.Common.OtherExtensions;
 
 namespace NoteStream.UI.Components.Model;
 
-public class NoteModel()
+public class NoteModel
 {
 
     /// <summary>
