@@ -118,9 +118,9 @@ public class APIBasedTimeline : ComponentBase
                         contentType = ((IDictionary<string, object>)evt.UserData!)["AttachmentContentType-" + attachmentIndex] as string;
                     }
 
-                    // If the attachment url is from file storage message queue equipped note stream api root attachment config,
-                    // it means that the attachment api needs resigning by simply using the Linux for path as containerRootDir
-                    // (without a root directory no link is rewritten)
+                    // A link that contains the root directory points at a stored note file, so it is
+                    // rewritten to the notes service's endpoints from that directory onward. Without a
+                    // root directory no link is rewritten.
                     if (!string.IsNullOrEmpty(containerRootDir) && attachmentUrlValue.Contains(containerRootDir))
                     {
                         // Reached only for links containing the root directory; other links are
