@@ -3,6 +3,7 @@
 using B3.Common.OtherExtensions;
 using B3.CQRS.Core.Base;
 using B3.CQRS.Core.EventStore;
+using B3.Data.Core.Dictionaries;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 
@@ -83,7 +84,7 @@ public class UserDefinedEventsTimeline : ComponentBase
             var userData = evt.UserData ?? new Dictionary<string, object>();
             builder.OpenElement(11, "div");
             builder.AddAttribute(12, "class", "b3-user-defined-event__content");
-            builder.AddContent(13, userData.TryGetValue(ContentKeyName ?? "", out var content) ? content?.ToString() : null);
+            builder.AddContent(13, userData.GetSafeStringValue(ContentKeyName ?? ""));
             builder.CloseElement();
 
             if (!AreDetailsHidden)
